@@ -73,6 +73,50 @@ CREATE TABLE Results (
     Status int NOT NULL,
     PRIMARY KEY (Id, Timestamp)
 );
+CREATE TABLE AlarmsImport (
+    Id int IDENTITY(1,1) PRIMARY KEY,
+    DeviceId int NOT NULL,
+    LocationId int NOT NULL,
+    ResultTypeId int NOT NULL,
+    Timestamp datetime2 NOT NULL,
+    Value float NOT NULL,
+    ConditionValue float NOT NULL,
+    TFunction int NOT NULL,
+    Num int NOT NULL,
+    Status int NOT NULL,
+    Condition int NOT NULL,
+    Duration int NULL,
+    IsPlanned bit NULL
+);
+CREATE TABLE Alarms (
+    Id int IDENTITY(1,1) PRIMARY KEY,
+    DeviceId int NOT NULL,
+    LocationId int NOT NULL,
+    ResultTypeId int NOT NULL,
+    Timestamp datetime2 NOT NULL,
+    Value float NOT NULL,
+    ConditionValue float NOT NULL,
+    TFunction int NOT NULL,
+    Num int NOT NULL,
+    Status int NOT NULL,
+    Condition int NOT NULL,
+    Duration int NULL,
+    IsPlanned bit NULL,
+    UNIQUE (DeviceId, LocationId, ResultTypeId, Timestamp, Num, Status)
+);
+CREATE TABLE LastAlarms (
+    DeviceId int NOT NULL,
+    LocationId int NOT NULL,
+    ResultTypeId int NOT NULL,
+    Timestamp datetime2 NOT NULL,
+    Value float NOT NULL,
+    ConditionValue float NOT NULL,
+    TFunction int NOT NULL,
+    Num int NOT NULL,
+    Status int NOT NULL,
+    Condition int NOT NULL,
+    Duration int NULL
+);
 INSERT INTO IdentGroups (Name) VALUES ('*');
 GO
 CREATE PROCEDURE TruncateResultsImport AS
@@ -91,3 +135,27 @@ WHERE I.Id = Results.Id AND I.Timestamp = Results.Timestamp;
 INSERT INTO Results (Id, Timestamp, Value, Status)
 SELECT I.Id, I.Timestamp, I.Value, I.Status FROM ResultsImport AS I
 WHERE NOT EXISTS (SELECT 1 FROM Results AS R WHERE R.Id = I.Id AND R.Timestamp = I.Timestamp);
+GO
+CREATE PROCEDURE TruncateAlarmsImport AS
+TRUNCATE TABLE AlarmsImport;
+GO
+CREATE PROCEDURE MergeAlarms AS
+SELECT MergeAction, ActionCount FROM (
+    SELECT 'UPDATE' AS MergeAction, COUNT(*) AS ActionCount FROM AlarmsImport AS I
+    WHERE EXISTS (SELECT 1 FROM Alarms AS A WHERE A.DeviceId = I.DeviceId AND A.LocationId = I.LocationId AND A.ResultTypeId = I.ResultTypeId
+        AND A.Timestamp = I.Timestamp AND A.Num = I.Num AND A.Status = I.Status)
+    UNION ALL
+    SELECT 'INSERT', COUNT(*) FROM AlarmsImport AS I
+    WHERE NOT EXISTS (SELECT 1 FROM Alarms AS A WHERE A.DeviceId = I.DeviceId AND A.LocationId = I.LocationId AND A.ResultTypeId = I.ResultTypeId
+        AND A.Timestamp = I.Timestamp AND A.Num = I.Num AND A.Status = I.Status)
+) AS Actions WHERE ActionCount > 0;
+UPDATE Alarms SET Value = I.Value, ConditionValue = I.ConditionValue, TFunction = I.TFunction, Condition = I.Condition,
+    Duration = I.Duration, IsPlanned = I.IsPlanned
+FROM AlarmsImport AS I
+WHERE I.DeviceId = Alarms.DeviceId AND I.LocationId = Alarms.LocationId AND I.ResultTypeId = Alarms.ResultTypeId
+    AND I.Timestamp = Alarms.Timestamp AND I.Num = Alarms.Num AND I.Status = Alarms.Status;
+INSERT INTO Alarms (DeviceId, LocationId, ResultTypeId, Timestamp, Value, ConditionValue, TFunction, Num, Status, Condition, Duration, IsPlanned)
+SELECT I.DeviceId, I.LocationId, I.ResultTypeId, I.Timestamp, I.Value, I.ConditionValue, I.TFunction, I.Num, I.Status, I.Condition, I.Duration, I.IsPlanned
+FROM AlarmsImport AS I
+WHERE NOT EXISTS (SELECT 1 FROM Alarms AS A WHERE A.DeviceId = I.DeviceId AND A.LocationId = I.LocationId AND A.ResultTypeId = I.ResultTypeId
+    AND A.Timestamp = I.Timestamp AND A.Num = I.Num AND A.Status = I.Status);
