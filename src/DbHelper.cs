@@ -999,8 +999,9 @@ namespace NortaVio
                         return identId;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    InfoMessage(String.Format("Error getting ident: {0} {1}", ex.Message, ex.InnerException));
                     return null;
                 }
             }
@@ -1021,8 +1022,9 @@ namespace NortaVio
                     int? result = (int?)cmd.ExecuteScalar();
                     return result;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    InfoMessage(String.Format("Error inserting new ident: {0} {1}", ex.Message, ex.InnerException));
                     return null;
                 }
             }
@@ -1050,8 +1052,9 @@ namespace NortaVio
                         return unitId;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    InfoMessage(String.Format("Error getting unit: {0} {1}", ex.Message, ex.InnerException));
                     return null;
                 }
             }
@@ -1071,8 +1074,9 @@ namespace NortaVio
                     int? result = (int?)cmd.ExecuteScalar();
                     return result;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    InfoMessage(String.Format("Error inserting new unit: {0} {1}", ex.Message, ex.InnerException));
                     return null;
                 }
             }
@@ -1283,8 +1287,9 @@ namespace NortaVio
                         return prId;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    InfoMessage(String.Format("Error getting PointResult: {0} {1}", ex.Message, ex.InnerException));
                     return null;
                 }
             }
@@ -1308,8 +1313,9 @@ namespace NortaVio
                     int? result = (int?)cmd.ExecuteScalar();
                     return result;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    InfoMessage(String.Format("Error inserting new PointResult: {0} {1}", ex.Message, ex.InnerException));
                     return null;
                 }
             }
