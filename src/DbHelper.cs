@@ -783,23 +783,23 @@ namespace NortaVio
         private Dictionary<byte, LocationAlarmSetting> TransformAlarmSettings(int devId, int locId, Dictionary<byte, AlarmSetting> alarmSettings)
         {
             Dictionary<byte, LocationAlarmSetting> locationAlarmSettings = new Dictionary<byte, LocationAlarmSetting>();
-            foreach (var as1 in alarmSettings)
+            foreach (var alarmSetting in alarmSettings)
             {
                 // Alarm number 255 is the power-fail alarm. Its ident, unit and limits are forced
                 // here, whatever the recorder sent. This writes into the caller's AlarmSetting
                 // object, so the caller sees the changed values afterwards.
-                if (as1.Key == 255)
+                if (alarmSetting.Key == 255)
                 {
-                    as1.Value.AlarmIdent = "PowerOff";
-                    as1.Value.AlarmUnit = "STAT_ALM";
-                    as1.Value.ThermalFunction = 0;
-					as1.Value.Condition = 0;
-                    as1.Value.Limit = 0;
+                    alarmSetting.Value.AlarmIdent = "PowerOff";
+                    alarmSetting.Value.AlarmUnit = "STAT_ALM";
+                    alarmSetting.Value.ThermalFunction = 0;
+					alarmSetting.Value.Condition = 0;
+                    alarmSetting.Value.Limit = 0;
                 }
                 // Alarm idents are created with view type 0 when missing.
-                int? identId = GetIdentId(as1.Value.AlarmIdent);
+                int? identId = GetIdentId(alarmSetting.Value.AlarmIdent);
                 InfoMessage("IdentId: " + identId);
-                int? unitId = GetUnitId(as1.Value.AlarmUnit);
+                int? unitId = GetUnitId(alarmSetting.Value.AlarmUnit);
                 InfoMessage("UnitId: " + unitId);
 
                 if (identId.HasValue && unitId.HasValue)
@@ -809,12 +809,12 @@ namespace NortaVio
 
                     if (rtId.HasValue)
                     {
-                        LocationAlarmSetting las = new LocationAlarmSetting(as1.Value);
+                        LocationAlarmSetting las = new LocationAlarmSetting(alarmSetting.Value);
                         las.DeviceId = devId;
                         las.LocationId = locId;
                         las.ResultTypeId = rtId.Value;
-                        las.Num = as1.Key;
-                        locationAlarmSettings.Add(as1.Key, las);
+                        las.Num = alarmSetting.Key;
+                        locationAlarmSettings.Add(alarmSetting.Key, las);
                     }
                 }
             }
@@ -1323,15 +1323,15 @@ namespace NortaVio
 
         private void InsertLastAlarms(Dictionary<LocationAlarmSetting, DataRow> lastAlarms, TimeZoneInfo timeZone)
         {
-            foreach (var kvp1 in lastAlarms)
+            foreach (var lastAlarm in lastAlarms)
             {
                 using (SqlConnection conn = new SqlConnection(connStr.ConnectionString))
                 {
                     // Rows without EndStatus cannot be classified as active or ended and are
                     // skipped.
-                    if (kvp1.Value["EndStatus"] != System.DBNull.Value)
+                    if (lastAlarm.Value["EndStatus"] != System.DBNull.Value)
                     {
-                        bool endStatus = kvp1.Value.Field<bool>("EndStatus");
+                        bool endStatus = lastAlarm.Value.Field<bool>("EndStatus");
                         SqlCommand cmd;
 
                         if (endStatus)
@@ -1339,61 +1339,61 @@ namespace NortaVio
                             //ALARM END
                             cmd = new SqlCommand("IF NOT EXISTS (SELECT TOP 1 1 FROM LastAlarms WHERE DeviceId = @DeviceId AND LocationId = @LocationId AND ResultTypeId = @ResultTypeId AND Timestamp = @Timestamp AND Num = @Num AND Status = @Status) INSERT INTO LastAlarms (DeviceId, LocationId, ResultTypeId, Timestamp, Value, ConditionValue, TFunction, Num, Status, Condition, Duration) VALUES (@DeviceId, @LocationId, @ResultTypeId, @Timestamp, @Value, @ConditionValue, @TFunction, @Num, @Status, @Condition, @Duration) ELSE UPDATE LastAlarms SET Value = @Value, ConditionValue = @ConditionValue, TFunction = @TFunction, Condition = @Condition, Duration = @Duration", conn);
                             cmd.Parameters.Add("@DeviceId", SqlDbType.Int);
-                            cmd.Parameters["@DeviceId"].Value = kvp1.Key.DeviceId;
+                            cmd.Parameters["@DeviceId"].Value = lastAlarm.Key.DeviceId;
                             cmd.Parameters.Add("@LocationId", SqlDbType.Int);
-                            cmd.Parameters["@LocationId"].Value = kvp1.Key.LocationId;
+                            cmd.Parameters["@LocationId"].Value = lastAlarm.Key.LocationId;
                             cmd.Parameters.Add("@ResultTypeId", SqlDbType.Int);
-                            cmd.Parameters["@ResultTypeId"].Value = kvp1.Key.ResultTypeId;
+                            cmd.Parameters["@ResultTypeId"].Value = lastAlarm.Key.ResultTypeId;
                             cmd.Parameters.Add("@Timestamp", SqlDbType.DateTime2);
-                            cmd.Parameters["@Timestamp"].Value = (kvp1.Value["End"] != System.DBNull.Value) ? TimeZoneInfo.ConvertTimeToUtc(kvp1.Value.Field<DateTime>("End"), timeZone) : TimeZoneInfo.ConvertTimeToUtc(kvp1.Value.Field<DateTime>("Start"), timeZone);
+                            cmd.Parameters["@Timestamp"].Value = (lastAlarm.Value["End"] != System.DBNull.Value) ? TimeZoneInfo.ConvertTimeToUtc(lastAlarm.Value.Field<DateTime>("End"), timeZone) : TimeZoneInfo.ConvertTimeToUtc(lastAlarm.Value.Field<DateTime>("Start"), timeZone);
                             cmd.Parameters.Add("@Value", SqlDbType.Float);
                             cmd.Parameters["@Value"].Value = 0;
                             cmd.Parameters.Add("@ConditionValue", SqlDbType.Float);
-                            cmd.Parameters["@ConditionValue"].Value = kvp1.Key.Limit;
+                            cmd.Parameters["@ConditionValue"].Value = lastAlarm.Key.Limit;
                             cmd.Parameters.Add("@TFunction", SqlDbType.TinyInt);
-                            cmd.Parameters["@TFunction"].Value = kvp1.Key.ThermalFunction;
+                            cmd.Parameters["@TFunction"].Value = lastAlarm.Key.ThermalFunction;
                             cmd.Parameters.Add("@Num", SqlDbType.TinyInt);
                             // Uses the same 255 to 0 and PowerOn/PowerFail mapping as
                             // TransformAlarmData, so LastAlarms agrees with the merged alarm rows.
-                            cmd.Parameters["@Num"].Value = (kvp1.Key.Num != 255) ? kvp1.Key.Num : 0;
+                            cmd.Parameters["@Num"].Value = (lastAlarm.Key.Num != 255) ? lastAlarm.Key.Num : 0;
                             cmd.Parameters.Add("@Status", SqlDbType.SmallInt);
-                            cmd.Parameters["@Status"].Value = (kvp1.Key.Num == 255) ? AlarmValueStatus.AlarmPowerOn : AlarmValueStatus.AlarmOff;
+                            cmd.Parameters["@Status"].Value = (lastAlarm.Key.Num == 255) ? AlarmValueStatus.AlarmPowerOn : AlarmValueStatus.AlarmOff;
                             cmd.Parameters.Add("@Condition", SqlDbType.TinyInt);
-                            cmd.Parameters["@Condition"].Value = kvp1.Key.Condition;
+                            cmd.Parameters["@Condition"].Value = lastAlarm.Key.Condition;
                             cmd.Parameters.Add("@Duration", SqlDbType.Int);
                             cmd.Parameters["@Duration"].IsNullable = true;
                             // Duration is in seconds between the UTC end and start, or NULL when
                             // either time is missing.
-                            cmd.Parameters["@Duration"].Value = (kvp1.Value["Start"] != System.DBNull.Value && kvp1.Value["End"] != System.DBNull.Value)
-                                ? (object)(TimeZoneInfo.ConvertTimeToUtc(kvp1.Value.Field<DateTime>("End"), timeZone) - TimeZoneInfo.ConvertTimeToUtc(kvp1.Value.Field<DateTime>("Start"), timeZone)).TotalSeconds
+                            cmd.Parameters["@Duration"].Value = (lastAlarm.Value["Start"] != System.DBNull.Value && lastAlarm.Value["End"] != System.DBNull.Value)
+                                ? (object)(TimeZoneInfo.ConvertTimeToUtc(lastAlarm.Value.Field<DateTime>("End"), timeZone) - TimeZoneInfo.ConvertTimeToUtc(lastAlarm.Value.Field<DateTime>("Start"), timeZone)).TotalSeconds
                                 : DBNull.Value;
                         }
                         else
                         {
                             //ALARM START
-                            if (kvp1.Value["Start"] != System.DBNull.Value)
+                            if (lastAlarm.Value["Start"] != System.DBNull.Value)
                             {
                                 cmd = new SqlCommand("IF NOT EXISTS (SELECT TOP 1 1 FROM LastAlarms WHERE DeviceId = @DeviceId AND LocationId = @LocationId AND ResultTypeId = @ResultTypeId AND Timestamp = @Timestamp AND Num = @Num AND Status = @Status) INSERT INTO LastAlarms (DeviceId, LocationId, ResultTypeId, Timestamp, Value, ConditionValue, TFunction, Num, Status, Condition) VALUES (@DeviceId, @LocationId, @ResultTypeId, @Timestamp, @Value, @ConditionValue, @TFunction, @Num, @Status, @Condition) ELSE UPDATE LastAlarms SET Value = @Value, ConditionValue = @ConditionValue, TFunction = @TFunction, Condition = @Condition", conn);
                                 cmd.Parameters.Add("@DeviceId", SqlDbType.Int);
-                                cmd.Parameters["@DeviceId"].Value = kvp1.Key.DeviceId;
+                                cmd.Parameters["@DeviceId"].Value = lastAlarm.Key.DeviceId;
                                 cmd.Parameters.Add("@LocationId", SqlDbType.Int);
-                                cmd.Parameters["@LocationId"].Value = kvp1.Key.LocationId;
+                                cmd.Parameters["@LocationId"].Value = lastAlarm.Key.LocationId;
                                 cmd.Parameters.Add("@ResultTypeId", SqlDbType.Int);
-                                cmd.Parameters["@ResultTypeId"].Value = kvp1.Key.ResultTypeId;
+                                cmd.Parameters["@ResultTypeId"].Value = lastAlarm.Key.ResultTypeId;
                                 cmd.Parameters.Add("@Timestamp", SqlDbType.DateTime2);
-                                cmd.Parameters["@Timestamp"].Value = TimeZoneInfo.ConvertTimeToUtc(kvp1.Value.Field<DateTime>("Start"), timeZone);
+                                cmd.Parameters["@Timestamp"].Value = TimeZoneInfo.ConvertTimeToUtc(lastAlarm.Value.Field<DateTime>("Start"), timeZone);
                                 cmd.Parameters.Add("@Value", SqlDbType.Float);
                                 cmd.Parameters["@Value"].Value = 0;
                                 cmd.Parameters.Add("@ConditionValue", SqlDbType.Float);
-                                cmd.Parameters["@ConditionValue"].Value = kvp1.Key.Limit;
+                                cmd.Parameters["@ConditionValue"].Value = lastAlarm.Key.Limit;
                                 cmd.Parameters.Add("@TFunction", SqlDbType.TinyInt);
-                                cmd.Parameters["@TFunction"].Value = kvp1.Key.ThermalFunction;
+                                cmd.Parameters["@TFunction"].Value = lastAlarm.Key.ThermalFunction;
                                 cmd.Parameters.Add("@Num", SqlDbType.TinyInt);
-                                cmd.Parameters["@Num"].Value = (kvp1.Key.Num != 255) ? kvp1.Key.Num : 0;
+                                cmd.Parameters["@Num"].Value = (lastAlarm.Key.Num != 255) ? lastAlarm.Key.Num : 0;
                                 cmd.Parameters.Add("@Status", SqlDbType.SmallInt);
-                                cmd.Parameters["@Status"].Value = (kvp1.Key.Num == 255) ? AlarmValueStatus.AlarmPowerFail : AlarmValueStatus.AlarmOn;
+                                cmd.Parameters["@Status"].Value = (lastAlarm.Key.Num == 255) ? AlarmValueStatus.AlarmPowerFail : AlarmValueStatus.AlarmOn;
                                 cmd.Parameters.Add("@Condition", SqlDbType.TinyInt);
-                                cmd.Parameters["@Condition"].Value = kvp1.Key.Condition;
+                                cmd.Parameters["@Condition"].Value = lastAlarm.Key.Condition;
                             }
                             else
                             {
