@@ -507,8 +507,7 @@ namespace NortaVio
                 try
                 {
                     conn.Open();
-                    int? result = (int?)cmd.ExecuteScalar();
-                    return result;
+                    return (int?)cmd.ExecuteScalar();
                 }
                 catch (Exception exc)
                 {
@@ -995,8 +994,7 @@ namespace NortaVio
                     }
                     else
                     {
-                        identId = InsertNewIdent(identName, identType);
-                        return identId;
+                        return InsertNewIdent(identName, identType);
                     }
                 }
                 catch (Exception ex)
@@ -1019,8 +1017,7 @@ namespace NortaVio
                 try
                 {
                     conn.Open();
-                    int? result = (int?)cmd.ExecuteScalar();
-                    return result;
+                    return (int?)cmd.ExecuteScalar();
                 }
                 catch (Exception ex)
                 {
@@ -1048,8 +1045,7 @@ namespace NortaVio
                     }
                     else
                     {
-                        unitId = InsertNewUnit(unitName);
-                        return unitId;
+                        return InsertNewUnit(unitName);
                     }
                 }
                 catch (Exception ex)
@@ -1071,8 +1067,7 @@ namespace NortaVio
                 try
                 {
                     conn.Open();
-                    int? result = (int?)cmd.ExecuteScalar();
-                    return result;
+                    return (int?)cmd.ExecuteScalar();
                 }
                 catch (Exception ex)
                 {
@@ -1209,8 +1204,7 @@ namespace NortaVio
                 try
                 {
                     conn.Open();
-                    int? defGroupId = (int?)cmd.ExecuteScalar();
-                    return defGroupId;
+                    return (int?)cmd.ExecuteScalar();
                 }
                 catch (Exception ex)
                 {
@@ -1283,8 +1277,7 @@ namespace NortaVio
                     }
                     else
                     {
-                        prId = InsertNewPointResult(locId, rtId, tInt);
-                        return prId;
+                        return InsertNewPointResult(locId, rtId, tInt);
                     }
                 }
                 catch (Exception ex)
@@ -1310,8 +1303,7 @@ namespace NortaVio
                 try
                 {
                     conn.Open();
-                    int? result = (int?)cmd.ExecuteScalar();
-                    return result;
+                    return (int?)cmd.ExecuteScalar();
                 }
                 catch (Exception ex)
                 {
