@@ -355,7 +355,7 @@ namespace NortaVio
                     InfoMessage("Alarm settings tranform error.");
                     return 3;
                 }
-                InfoMessage(String.Format("Ready to insert alarms."));                
+                InfoMessage("Ready to insert alarms.");                
             }
             catch (Exception ex)
             {
