@@ -954,11 +954,11 @@ namespace NortaVio
             return dt;
         }
 
-        private Dictionary<LocationAlarmSetting, DataRow> TransformLastAlarmsData(Dictionary<byte, LocationAlarmSetting> localarmSetting, DataTable miqenData)
+        private Dictionary<LocationAlarmSetting, DataRow> TransformLastAlarmsData(Dictionary<byte, LocationAlarmSetting> locationAlarmSettings, DataTable miqenData)
         {
             Dictionary<LocationAlarmSetting, DataRow> dictionary = new Dictionary<LocationAlarmSetting, DataRow>();
             DataRow foundRow;
-            foreach (var kvp in localarmSetting)
+            foreach (var kvp in locationAlarmSettings)
             {
                 // Takes the last matching row in table order, not the row with the latest time.
                 // The input is therefore expected to be in chronological order.
